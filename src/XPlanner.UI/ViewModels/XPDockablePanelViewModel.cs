@@ -1465,7 +1465,7 @@ namespace XPlanner.UI.ViewModels
             }));
         }
 
-        private void OnLayerTableEvent(object sender, LayerTableEventArgs e)
+        private void OnLayerTableEvent(object sender, Rhino.DocObjects.Tables.LayerTableEventArgs e)
         {
             if (_isBaking) return;
             try

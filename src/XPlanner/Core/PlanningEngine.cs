@@ -95,7 +95,7 @@ public class PlanningEngine : IDisposable
         if (settings?.LabelSettings == null) return;
         try
         {
-            _displayConduit.ShowRoomLabels = settings.LabelSettings.TagStylePreset != TagStylePreset.NoText;
+            _displayConduit.ShowRoomLabels = settings.LabelSettings.TagStylePreset != TagStylePreset.None;
             _displayConduit.LabelTextSize = settings.LabelSettings.DefaultTextSize;
         }
         catch (Exception ex)

@@ -194,7 +194,7 @@ namespace XPlanner.UI.ViewModels
             _onChanged?.Invoke();
         }
 
-        internal void NotifyNodePropertyChanged(ProgramNodeViewModel node, string previousName)
+        internal void NotifyNodePropertyChanged(ProgramNodeViewModel node, string previousName = null)
         {
             OnNodePropertyChanged?.Invoke(node, previousName);
             NotifyChanged();
