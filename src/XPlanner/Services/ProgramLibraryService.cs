@@ -23,7 +23,7 @@ namespace XPlanner.Services
                     // Try new format
                     try
                     {
-                        var data = JsonConvert.DeserializeObject<List<ProgramNodeData>>(json);
+                        var data = JsonConvert.DeserializeObject<List<ProgramNodeData>>(json, new JsonSerializerSettings { MissingMemberHandling = MissingMemberHandling.Error });
                         if (data != null && data.Count > 0) return data;
                     }
                     catch { }
