@@ -11,8 +11,7 @@ namespace Rhino.Display
 
     public class DisplayMaterial
     {
-        public DisplayMaterial(Color diffuse) { Diffuse = diffuse; }
-        public Color Diffuse { get; }
+        public DisplayMaterial(Color diffuse) { }
     }
 
     /// <summary>Counts the draw calls it receives, by kind.</summary>
@@ -85,10 +84,7 @@ namespace Rhino.Display
 
     public class RhinoView
     {
-        internal RhinoView(RhinoDoc doc) { Document = doc; MainViewport = new RhinoViewport(); }
-
-        public RhinoDoc Document { get; }
-        public RhinoViewport MainViewport { get; }
+        public RhinoViewport MainViewport { get; } = new();
         public RhinoViewport ActiveViewport => MainViewport;
 
         /// <summary>The pipeline of the latest redraw: what the conduits drew.</summary>

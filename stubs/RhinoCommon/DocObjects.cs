@@ -66,12 +66,9 @@ namespace Rhino.DocObjects
         public ObjectColorSource ColorSource { get; set; }
         public Color ObjectColor { get; set; } = Color.Black;
         public ObjectPlotColorSource PlotColorSource { get; set; }
-        public Color PlotColor { get; set; } = Color.Black;
         public ObjectPlotWeightSource PlotWeightSource { get; set; }
         public double PlotWeight { get; set; }
         public int DisplayOrder { get; set; }
-        public string Name { get; set; }
-
         public string GetUserString(string key)
         {
             lock (_userStrings) return _userStrings.TryGetValue(key, out var v) ? v : null;
@@ -131,8 +128,7 @@ namespace Rhino.DocObjects
 
     public class Font
     {
-        public Font(string familyName) { FamilyName = familyName; }
-        public string FamilyName { get; }
+        public Font(string familyName) { }
         public static Font FromQuartetProperties(string quartetName, bool bold, bool italic) => new(quartetName);
     }
 
@@ -161,7 +157,6 @@ namespace Rhino.DocObjects
     {
         internal RhinoObjectEventArgs(RhinoObject obj) { TheObject = obj; }
         public RhinoObject TheObject { get; }
-        public Guid ObjectId => TheObject.Id;
     }
 
     public class RhinoReplaceObjectEventArgs : EventArgs
@@ -169,7 +164,6 @@ namespace Rhino.DocObjects
         internal RhinoReplaceObjectEventArgs(RhinoObject oldObject, RhinoObject newObject) { OldRhinoObject = oldObject; NewRhinoObject = newObject; }
         public RhinoObject OldRhinoObject { get; }
         public RhinoObject NewRhinoObject { get; }
-        public Guid ObjectId => NewRhinoObject.Id;
     }
 
     public class RhinoModifyObjectAttributesEventArgs : EventArgs

@@ -13,9 +13,8 @@ namespace Rhino.Commands
 
     public class CommandEventArgs : EventArgs
     {
-        internal CommandEventArgs(string name, Result result) { CommandEnglishName = name; CommandResult = result; }
+        internal CommandEventArgs(string name) { CommandEnglishName = name; }
         public string CommandEnglishName { get; }
-        public Result CommandResult { get; }
     }
 
     /// <summary>A command; each one created is registered with the host, as Rhino does for a plug-in's commands.</summary>
@@ -37,9 +36,9 @@ namespace Rhino.Commands
             Command command;
             lock (Registered) command = Registered.LastOrDefault(c => string.Equals(c.EnglishName, englishName, StringComparison.OrdinalIgnoreCase));
             if (command == null) return false;
-            BeginCommand?.Invoke(command, new CommandEventArgs(command.EnglishName, Result.Nothing));
+            BeginCommand?.Invoke(command, new CommandEventArgs(command.EnglishName));
             var result = command.RunCommand(doc, RunMode.Scripted);
-            EndCommand?.Invoke(command, new CommandEventArgs(command.EnglishName, result));
+            EndCommand?.Invoke(command, new CommandEventArgs(command.EnglishName));
             return result == Result.Success;
         }
     }
@@ -68,8 +67,7 @@ namespace Rhino.Input.Custom
     /// <summary>Picking in a viewport needs a user: every get here is cancelled.</summary>
     public abstract class GetBaseClass : IDisposable
     {
-        public string Prompt { get; private set; }
-        public void SetCommandPrompt(string prompt) => Prompt = prompt;
+        public void SetCommandPrompt(string prompt) { }
         public Result CommandResult() => Result.Cancel;
         public Point3d Point() => Point3d.Unset;
         public void Dispose() { }

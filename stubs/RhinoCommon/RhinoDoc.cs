@@ -16,8 +16,7 @@ namespace Rhino
 
     public class DocumentOpenEventArgs : DocumentEventArgs
     {
-        internal DocumentOpenEventArgs(RhinoDoc doc, string fileName) : base(doc) { FileName = fileName; }
-        public string FileName { get; }
+        internal DocumentOpenEventArgs(RhinoDoc doc) : base(doc) { }
     }
 
     public class RhinoDoc
@@ -26,7 +25,6 @@ namespace Rhino
         {
             Layers = new LayerTable(this);
             Objects = new ObjectTable(this);
-            Views = new ViewTable(this);
         }
 
         public static RhinoDoc ActiveDoc { get; private set; }
@@ -59,7 +57,7 @@ namespace Rhino
 
         public LayerTable Layers { get; }
         public ObjectTable Objects { get; }
-        public ViewTable Views { get; }
+        public ViewTable Views { get; } = new();
         public StringTable Strings { get; } = new();
         public DimStyleTable DimStyles { get; } = new();
         public HatchPatternTable HatchPatterns { get; } = new();

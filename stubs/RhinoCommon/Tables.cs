@@ -43,13 +43,12 @@ namespace Rhino.DocObjects.Tables
 
     public class LayerTableEventArgs : EventArgs
     {
-        internal LayerTableEventArgs(RhinoDoc doc, LayerTableEventType type, int index, Layer oldState, Layer newState)
+        internal LayerTableEventArgs(RhinoDoc doc, LayerTableEventType type, Layer oldState, Layer newState)
         {
-            Document = doc; EventType = type; LayerIndex = index; OldState = oldState; NewState = newState;
+            Document = doc; EventType = type; OldState = oldState; NewState = newState;
         }
         public RhinoDoc Document { get; }
         public LayerTableEventType EventType { get; }
-        public int LayerIndex { get; }
         public Layer OldState { get; }
         public Layer NewState { get; }
     }
@@ -70,7 +69,6 @@ namespace Rhino.DocObjects.Tables
         public Layer this[int index] { get { lock (Items) return index >= 0 && index < Items.Count ? Items[index] : null; } }
         public Layer FindIndex(int index) => this[index];
         public int CurrentLayerIndex => _current;
-        public Layer CurrentLayer => this[_current];
 
         public Layer FindName(string layerName)
         {
@@ -92,7 +90,7 @@ namespace Rhino.DocObjects.Tables
                 added.CopyFrom(layer);
                 Items.Add(added);
             }
-            RhinoDoc.Raise(new LayerTableEventArgs(_doc, LayerTableEventType.Added, added.Index, null, added));
+            RhinoDoc.Raise(new LayerTableEventArgs(_doc, LayerTableEventType.Added, null, added));
             return added.Index;
         }
 
@@ -102,7 +100,7 @@ namespace Rhino.DocObjects.Tables
             if (layer == null || layer.IsDeleted || layerIndex == _current) return false;
             var old = layer.Copy();
             layer.IsDeleted = true;
-            RhinoDoc.Raise(new LayerTableEventArgs(_doc, LayerTableEventType.Deleted, layerIndex, old, layer));
+            RhinoDoc.Raise(new LayerTableEventArgs(_doc, LayerTableEventType.Deleted, old, layer));
             return true;
         }
 
@@ -112,7 +110,7 @@ namespace Rhino.DocObjects.Tables
             if (layer == null || newSettings == null) return false;
             var old = layer.Copy();
             if (!ReferenceEquals(layer, newSettings)) layer.CopyFrom(newSettings);
-            RhinoDoc.Raise(new LayerTableEventArgs(_doc, LayerTableEventType.Modified, layerIndex, old, layer));
+            RhinoDoc.Raise(new LayerTableEventArgs(_doc, LayerTableEventType.Modified, old, layer));
             return true;
         }
 
@@ -121,7 +119,7 @@ namespace Rhino.DocObjects.Tables
             var layer = this[layerIndex];
             if (layer == null || layer.IsDeleted) return false;
             _current = layerIndex;
-            RhinoDoc.Raise(new LayerTableEventArgs(_doc, LayerTableEventType.Current, layerIndex, layer, layer));
+            RhinoDoc.Raise(new LayerTableEventArgs(_doc, LayerTableEventType.Current, layer, layer));
             return true;
         }
     }
@@ -217,8 +215,6 @@ namespace Rhino.DocObjects.Tables
                 return previous;
             }
         }
-
-        public int Count { get { lock (_values) return _values.Count; } }
     }
 
     public class DimStyleTable
@@ -275,7 +271,6 @@ namespace Rhino.DocObjects.Tables
     public class GroupTable
     {
         private readonly List<Guid[]> _groups = new();
-        public int Count { get { lock (_groups) return _groups.Count; } }
 
         /// <summary>Adds a group of the objects; returns its index.</summary>
         public int Add(IEnumerable<Guid> objectIds)
@@ -290,8 +285,8 @@ namespace Rhino.DocObjects.Tables
 
     public class ViewTable
     {
-        internal ViewTable(RhinoDoc doc) { ActiveView = new RhinoView(doc); }
-        public RhinoView ActiveView { get; }
+        internal ViewTable() { }
+        public RhinoView ActiveView { get; } = new();
         public void Redraw() => ActiveView.Redraw();
     }
 }

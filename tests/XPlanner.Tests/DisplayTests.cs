@@ -22,10 +22,11 @@ namespace XPlanner.Tests
             var drawn = plan.Doc.Views.ActiveView.DisplayPipeline.Counts;
             Assert.Equal((2, 2), (drawn["Hatch"], drawn["Annotation"]));
 
-            var settings = plan.Settings.CurrentSettings;
-            settings.LabelSettings.TagStylePreset = TagStylePreset.None;
-            plan.Engine.UpdateVisualizationSettings(settings);
+            // The panel's "<None>" tag style, applied to every room.
+            foreach (var room in plan.Engine.Rooms.Values)
+                room.RoomTag.Style.ApplyPreset(TagStylePreset.None);
             plan.Doc.Views.Redraw();
+            Assert.Equal(2, plan.Doc.Views.ActiveView.DisplayPipeline.Counts["Hatch"]);
             Assert.False(plan.Doc.Views.ActiveView.DisplayPipeline.Counts.ContainsKey("Annotation"));
         }
 

@@ -18,9 +18,6 @@ namespace Rhino.Geometry
 
         public override bool IsValid => _outer != null && _outer.IsClosed && (AreaMassProperties.Compute(_outer)?.Area ?? 0) > 0;
 
-        /// <summary>The outer loop (true) or the inner loops (false).</summary>
-        public Curve[] Get3dCurves(bool outer) => outer ? new[] { _outer.DuplicateCurve() } : _inner.Select(c => c.DuplicateCurve()).ToArray();
-
         public static Hatch Create(Plane hatchPlane, Curve outerLoop, IEnumerable<Curve> innerLoops, int hatchPatternIndex, double rotationRadians, double scale)
         {
             if (outerLoop == null || !outerLoop.IsClosed) return null;

@@ -23,7 +23,6 @@ namespace Rhino.Collections
         public int Count => Items.Count;
         public T this[int index] { get => Items[index]; set => Items[index] = value; }
         public void Add(T item) => Items.Add(item);
-        public T[] ToArray() => Items.ToArray();
         public IEnumerator<T> GetEnumerator() => Items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -45,7 +44,6 @@ namespace Rhino.Geometry
         public static Point3d operator +(Point3d a, Vector3d v) => new(a.X + v.X, a.Y + v.Y, a.Z + v.Z);
         public static Vector3d operator -(Point3d a, Point3d b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Point3d operator -(Point3d a, Vector3d v) => new(a.X - v.X, a.Y - v.Y, a.Z - v.Z);
-        public static Point3d operator *(Point3d a, double s) => new(a.X * s, a.Y * s, a.Z * s);
         public static Point3d operator /(Point3d a, double s) => new(a.X / s, a.Y / s, a.Z / s);
         public static bool operator ==(Point3d a, Point3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
         public static bool operator !=(Point3d a, Point3d b) => !(a == b);
@@ -143,7 +141,6 @@ namespace Rhino.Geometry
         public Vector3d XAxis { get; set; }
         public Vector3d YAxis { get; set; }
         public Vector3d ZAxis { get; set; }
-        public bool IsValid => Origin.IsValid && Math.Abs(ZAxis.Length - 1) < 1e-9;
 
         /// <summary>Plane coordinates (x, y, height) of a world point.</summary>
         public (double X, double Y, double H) ToLocal(Point3d p)
@@ -163,8 +160,6 @@ namespace Rhino.Geometry
         public double Min => Math.Min(T0, T1);
         public double Max => Math.Max(T0, T1);
         public double Mid => 0.5 * (T0 + T1);
-        public double Length => T1 - T0;
-        public bool IsValid => RhinoMath.IsValidDouble(T0) && RhinoMath.IsValidDouble(T1);
         public static Interval Unset => new(RhinoMath.UnsetValue, RhinoMath.UnsetValue);
         public double ParameterAt(double normalizedParameter) => T0 + normalizedParameter * (T1 - T0);
         public bool IncludesParameter(double t) => t >= Min && t <= Max;
