@@ -57,26 +57,16 @@ namespace Rhino.Display
     /// <summary>Draws into every view while enabled.</summary>
     public class DisplayConduit
     {
-        private static readonly List<DisplayConduit> Active = new();
-        private bool _enabled;
+        private static readonly EnabledSet<DisplayConduit> Active = new();
 
-        public bool Enabled
-        {
-            get => _enabled;
-            set
-            {
-                _enabled = value;
-                lock (Active) { Active.Remove(this); if (value) Active.Add(this); }
-            }
-        }
+        public bool Enabled { get => Active.Contains(this); set => Active.Set(this, value); }
 
         protected virtual void CalculateBoundingBox(CalculateBoundingBoxEventArgs e) { }
         protected virtual void DrawForeground(DrawEventArgs e) { }
 
         internal static void DrawAll(RhinoViewport viewport, DisplayPipeline pipeline)
         {
-            List<DisplayConduit> conduits;
-            lock (Active) conduits = Active.ToList();
+            var conduits = Active.Snapshot();
             foreach (var c in conduits) c.CalculateBoundingBox(new CalculateBoundingBoxEventArgs(viewport, pipeline));
             foreach (var c in conduits) c.DrawForeground(new DrawEventArgs(viewport, pipeline));
         }

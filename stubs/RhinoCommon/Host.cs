@@ -134,18 +134,9 @@ namespace Rhino.UI
     /// <summary>Receives the mouse events of every view while enabled.</summary>
     public abstract class MouseCallback
     {
-        private static readonly List<MouseCallback> Active = new();
-        private bool _enabled;
+        private static readonly EnabledSet<MouseCallback> Active = new();
 
-        public bool Enabled
-        {
-            get => _enabled;
-            set
-            {
-                _enabled = value;
-                lock (Active) { Active.Remove(this); if (value) Active.Add(this); }
-            }
-        }
+        public bool Enabled { get => Active.Contains(this); set => Active.Set(this, value); }
 
         protected virtual void OnMouseMove(MouseCallbackEventArgs e) { }
         protected virtual void OnMouseDown(MouseCallbackEventArgs e) { }
@@ -159,10 +150,8 @@ namespace Rhino.UI
         /// <summary>Hands the event to each enabled callback; true when one of them cancelled it.</summary>
         private static bool Send(RhinoView view, Point point, MouseButton button, Action<MouseCallback, MouseCallbackEventArgs> handler)
         {
-            List<MouseCallback> callbacks;
-            lock (Active) callbacks = Active.ToList();
             var e = new MouseCallbackEventArgs(view, point, button);
-            foreach (var c in callbacks) handler(c, e);
+            foreach (var c in Active.Snapshot()) handler(c, e);
             return e.Cancel;
         }
     }

@@ -97,6 +97,27 @@ namespace Rhino
     }
 }
 
+namespace Rhino
+{
+    /// <summary>The conduits or mouse callbacks that are enabled, in the order they were enabled.</summary>
+    internal sealed class EnabledSet<T> where T : class
+    {
+        private readonly List<T> _items = new();
+
+        public bool Contains(T item) { lock (_items) return _items.Contains(item); }
+        public List<T> Snapshot() { lock (_items) return _items.ToList(); }
+
+        public void Set(T item, bool enabled)
+        {
+            lock (_items)
+            {
+                _items.Remove(item);
+                if (enabled) _items.Add(item);
+            }
+        }
+    }
+}
+
 namespace Rhino.ApplicationSettings
 {
     /// <summary>Command aliases, kept in memory.</summary>
