@@ -14,8 +14,7 @@ namespace XPlanner.Tests
         {
             using var plan = new Plan();
             int walls = plan.WallLayer("0.2");
-            plan.Add(walls, Rectangle(0, 0, 10, 6));
-            plan.Add(walls, Pt(5, 0), Pt(5, 6));
+            plan.DrawTwoRooms(walls);
             await plan.Generate();
 
             plan.Doc.Views.Redraw();

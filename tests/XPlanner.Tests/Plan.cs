@@ -48,6 +48,13 @@ namespace XPlanner.Tests
         public Guid Add(int layer, params Point3d[] points) =>
             Doc.Objects.AddCurve(Curve(points), new ObjectAttributes { LayerIndex = layer });
 
+        /// <summary>A 10 × 6 rectangle of 0.2 walls split by a partition at x = 5; returns the partition's id.</summary>
+        public Guid DrawTwoRooms(int wallLayer)
+        {
+            Add(wallLayer, Rectangle(0, 0, 10, 6));
+            return Add(wallLayer, Pt(5, 0), Pt(5, 6));
+        }
+
         /// <summary>Monitors the level's wall layers as SettingsViewModel does and generates all rooms.</summary>
         public async Task<List<Room>> Generate()
         {

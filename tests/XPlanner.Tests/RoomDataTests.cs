@@ -20,8 +20,7 @@ namespace XPlanner.Tests
             library.LoadFrom(ProgramLibraryService.Load(plan.Doc));
             plan.Engine.ProgramResolver = id => library.GetFlatList().FirstOrDefault(n => n.UniqueId == id)?.ToSpaceProgram();
             int walls = plan.WallLayer("0.2");
-            plan.Add(walls, Rectangle(0, 0, 10, 6));
-            plan.Add(walls, Pt(5, 0), Pt(5, 6));
+            plan.DrawTwoRooms(walls);
             var rooms = await plan.Generate();
             return (plan, library, rooms.Single(r => r.TagPosition.X < 5));
         }
