@@ -890,7 +890,7 @@ namespace XPlanner.UI.ViewModels
             ProgrammedCountText = $"{totalProgrammed} programmed";
 
             // Update multiplier: gross area / net area
-            UpdateMultiplier(totalArea);
+            UpdateGrossAreaAndMultiplier();
 
             RoomSchedule.Clear();
             var grouped = rooms
@@ -1125,7 +1125,7 @@ namespace XPlanner.UI.ViewModels
                         Department = g.Key,
                         RoomCount = g.Count(),
                         PlacedAreaText = Math.Round(placed).ToString("N0"),
-                        ProgrammedAreaText = programmed > 0 ? Math.Round(programmed).ToString("N0") : "â€”",
+                        ProgrammedAreaText = programmed > 0 ? Math.Round(programmed).ToString("N0") : "—",
                         BarFraction = placed,
                         Fill = new SolidColorBrush(
                             System.Windows.Media.Color.FromArgb(color.A, color.R, color.G, color.B))
