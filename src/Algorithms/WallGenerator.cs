@@ -123,6 +123,7 @@ namespace XPlanner.Algorithms
                     // Split existing walls if new wall intersects them (T-Junction / X-Junction)
                     // This MUST happen before checking intersections for the NEW wall to ensure connectivity
                     var splitWalls = await SplitExistingWallsAtIntersectionsAsync(item.Curve);
+                    newWalls.RemoveAll(w => GetWallById(w.Id) == null);
                     newWalls.AddRange(splitWalls);
 
                     // Split the new wall itself if it intersects any EXISTING walls

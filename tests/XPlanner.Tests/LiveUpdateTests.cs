@@ -27,6 +27,28 @@ namespace XPlanner.Tests
         }
 
         [Fact]
+        public async Task AWallDrawnDuringARegenerationWaitsForIt()
+        {
+            using var plan = new Plan();
+            int walls = plan.WallLayer("0.2");
+            plan.DrawTwoRooms(walls);
+            await plan.Generate();
+            int running = 0, overlaps = 0, runs = 0;
+            plan.Engine.RoomChanged += (_, _) =>
+            {
+                if (Interlocked.Increment(ref running) > 1) Interlocked.Increment(ref overlaps);
+                if (Interlocked.Increment(ref runs) == 1) { plan.Add(walls, Pt(5, 3), Pt(10, 3)); Thread.Sleep(300); }
+                Interlocked.Decrement(ref running);
+            };
+
+            plan.Add(walls, Pt(0, 3), Pt(5, 3));
+            for (int i = 0; i < 100 && runs < 2; i++) await Task.Delay(100);
+
+            Assert.Equal(0, overlaps);
+            Assert.Equal(new double[] { 13, 13, 13, 13 }, plan.Areas());
+        }
+
+        [Fact]
         public async Task CurveOnAnUnmonitoredLayerIsIgnored()
         {
             using var plan = new Plan();

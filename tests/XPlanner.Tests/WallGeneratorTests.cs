@@ -66,6 +66,28 @@ namespace XPlanner.Tests
         }
 
         [Fact]
+        public async Task CrossingCurvesInOneBatchReturnOnlyTheWallsThatStay()
+        {
+            var generator = Generator();
+            var curves = new List<(Guid, Curve, double)> { (Guid.NewGuid(), Curve(Pt(0, 0), Pt(10, 0)), 0.2), (Guid.NewGuid(), Curve(Pt(5, -3), Pt(5, 3)), 0.2) };
+
+            var changed = await generator.SanitizeAndSyncWallsAsync(curves, new List<Guid>());
+
+            Assert.Equal(4, changed.Count);
+            Assert.All(changed, w => Assert.Same(w, generator.GetWallById(w.Id)));
+        }
+
+        [Fact]
+        public void ZeroThicknessWallIsBoundedByItsCurve()
+        {
+            var doc = RhinoDoc.Create(null);
+            var wall = new Wall(0, Guid.NewGuid(), Curve(Pt(0, 0), Pt(4, 0)), 0, new PlanningSettings(doc));
+
+            Assert.Equal(CurveHealthResult.ZeroThicknessWall, wall.ComputeWallBoundary());
+            Assert.Equal(4, wall.Boundary.GetLength(), 9);
+        }
+
+        [Fact]
         public void SimplifyBoundaryDropsCollinearVertices()
         {
             var boundary = new PolylineCurve(new[] { Pt(0, 0), Pt(4, 0), Pt(10, 0), Pt(10, 6), Pt(0, 6), Pt(0, 3), Pt(0, 0) });

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Rhino;
 using XPlanner.Extensions;
 using Xunit;
@@ -40,6 +41,10 @@ namespace XPlanner.Tests
             Assert.True(WallLayerName.TryParse("!-XP-WALL-0.3", out double legacy) && legacy == 0.3);
             Assert.False(WallLayerName.IsWallLayer("Walls"));
             Assert.False(WallLayerName.TryParse("<XP_WALL_>", out _));
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // comma decimal separator
+            try { Assert.True(WallLayerName.TryParse(WallLayerName.Format(0.25), out double fraction) && fraction == 0.25); }
+            finally { CultureInfo.CurrentCulture = culture; }
         }
 
         [Fact]

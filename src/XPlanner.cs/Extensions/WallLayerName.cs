@@ -2,6 +2,7 @@ using Rhino;
 using Rhino.FileIO;
 using Rhino.Runtime;
 using System;
+using System.Globalization;
 
 namespace XPlanner.Extensions;
 
@@ -16,7 +17,7 @@ public static class WallLayerName
     private const string LegacyPrefix2 = "<SP_WALL_";
 
     public static string Format(string rawInput) => NameStart + rawInput?.Trim() + NameEnd;
-    public static string Format(double thickness) => $"{NameStart}{thickness:0.###}{NameEnd}";
+    public static string Format(double thickness) => string.Create(CultureInfo.InvariantCulture, $"{NameStart}{thickness:0.###}{NameEnd}");
 
     /// <summary>
     /// Extracts the thickness data part of a wall layer name.

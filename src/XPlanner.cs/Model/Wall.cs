@@ -208,7 +208,7 @@ namespace XPlanner.Model
 
         public CurveHealthResult ComputeWallBoundary()
         {
-            if (OffsetCurves?[0] == null || OffsetCurves[1] == null)
+            if (OffsetCurves?[0] == null || (!IsZeroThickness && OffsetCurves[1] == null))
             {
                 Boundary = null;
                 return CurveHealthResult.NullOffset;

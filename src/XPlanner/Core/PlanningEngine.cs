@@ -32,6 +32,7 @@ public class PlanningEngine : IDisposable
     private readonly List<(Guid Id, Curve Geometry, double Thickness)> _pendingAdditions;
     private readonly List<Guid> _pendingRemovals;
     private Timer? _batchTimer;
+    private readonly SemaphoreSlim _regenerationLock = new(1, 1); // one regeneration at a time
     private const int BatchDelayMs = 30;
 
     public RhinoDoc? CurrentDoc { get; private set; }
@@ -108,6 +109,7 @@ public class PlanningEngine : IDisposable
     {
         if (IsProcessing) { RhinoApp.WriteLine("[XPlanner] Already processing — skipping full regeneration."); return Enumerable.Empty<Room>(); }
 
+        await _regenerationLock.WaitAsync();
         try
         {
             SetProcessingStatus(true, "Full room regeneration...");
@@ -206,7 +208,7 @@ public class PlanningEngine : IDisposable
             RhinoApp.WriteLine($"[XPlanner] GenerateRoomsAsync error: {ex}");
             throw;
         }
-        finally { SetProcessingStatus(false); }
+        finally { SetProcessingStatus(false); _regenerationLock.Release(); }
     }
 
     public async Task RegenerateRoomsAsync(IEnumerable<Guid> removedIds,
@@ -612,6 +614,7 @@ public class PlanningEngine : IDisposable
             }
         }
 
+        await _regenerationLock.WaitAsync();
         try
         {
             if (removals.Count + additions.Count > 0)
@@ -621,6 +624,7 @@ public class PlanningEngine : IDisposable
         {
             RhinoApp.WriteLine($"[XPlanner] Batch processing error: {ex}");
         }
+        finally { _regenerationLock.Release(); }
     }
 
     private void SetProcessingStatus(bool isProcessing, string? message = null)
