@@ -335,10 +335,11 @@ namespace XPlanner.Services
                             }
                         }
                         leaf.Name = row.Name;
-                        leaf.NetArea = row.Area;
-                        leaf.Quantity = row.Qty;
-                        leaf.Remarks = row.Remarks;
-                        leaf.DrawingColor = row.Color;
+                        // A column the sheet lacks leaves the leaf's own value
+                        if (areaCol > 0) leaf.NetArea = row.Area;
+                        if (qtyCol > 0) leaf.Quantity = row.Qty;
+                        if (remCol > 0) leaf.Remarks = row.Remarks;
+                        if (colorCol > 0) leaf.DrawingColor = row.Color;
                         continue;
                     }
 

@@ -43,6 +43,53 @@ namespace XPlanner.Tests
             Assert.Equal(Color.Green.ToArgb(), department.ColorArgb); // inherited from its first program
         }
 
+        /// <summary>The library as the panel loads it: the document's programs, then the undo baseline.</summary>
+        private static ProgramLibraryViewModel Library()
+        {
+            var library = new ProgramLibraryViewModel(null);
+            library.LoadFrom(ProgramLibraryService.Load(RhinoDoc.Create(null)));
+            library.CaptureInitialSnapshot();
+            return library;
+        }
+
+        [Fact]
+        public void UndoStepsBackThroughEditsToTheLoadedLibraryAndDropsTheSelection()
+        {
+            var library = Library();
+            ProgramNodeViewModel Room() => library.RootNodes[0].Children[0].Children[0];
+            int loaded = Room().Quantity;
+            library.UndoCommand.Execute(null); // nothing to undo yet
+            Room().Quantity = loaded + 1;
+            Room().Quantity = loaded + 2;
+            Room().IsSelected = true;
+            library.SelectedNodes.Add(Room());
+
+            library.UndoCommand.Execute(null);
+            Assert.Empty(library.SelectedNodes);
+            Assert.False(library.DeleteSelectedCommand.CanExecute(null));
+            Assert.Equal(loaded + 1, Room().Quantity);
+
+            Room().Remarks = "Corner";
+            library.UndoCommand.Execute(null);
+            Assert.Equal((loaded + 1, ""), (Room().Quantity, Room().Remarks));
+            library.UndoCommand.Execute(null);
+            Assert.Equal(loaded, Room().Quantity);
+        }
+
+        [Fact]
+        public void DraggingADepartmentWithItsSubDepartmentKeepsThemNested()
+        {
+            var library = Library();
+            var department = library.RootNodes[0];
+            var sub = department.Children[0];
+
+            Assert.True(library.MoveNodes(new List<ProgramNodeViewModel> { department, sub }, library.RootNodes[2], DropPosition.After));
+
+            Assert.Same(department, library.RootNodes[2]);
+            Assert.Same(department, sub.Parent);
+            Assert.Equal(3, library.RootNodes.Count);
+        }
+
         [Fact]
         public void ExcelExportWritesOneRowPerProgramWithItsDepartments()
         {

@@ -213,15 +213,16 @@ namespace XPlanner.UI.ViewModels
             if (_undoStack.Count == 0) return;
             // Save current state to redo stack
             string current = Newtonsoft.Json.JsonConvert.SerializeObject(ToData());
+            // Only the current state is left (the baseline): nothing to undo, and it stays
+            if (_undoStack.Count == 1 && _undoStack[0] == current) return;
             _redoStack.Add(current);
             // Pop previous state
             string json = _undoStack[_undoStack.Count - 1];
             _undoStack.RemoveAt(_undoStack.Count - 1);
-            // Skip an entry identical to the current state
+            // Skip an entry identical to the current state; the state restored stays on the stack
             if (json == current && _undoStack.Count > 0)
             {
                 json = _undoStack[_undoStack.Count - 1];
-                _undoStack.RemoveAt(_undoStack.Count - 1);
             }
             RestoreFromJson(json);
         }
@@ -372,6 +373,8 @@ namespace XPlanner.UI.ViewModels
         public bool MoveNodes(List<ProgramNodeViewModel> nodes, ProgramNodeViewModel target, DropPosition position)
         {
             if (nodes == null || nodes.Count == 0 || target == null) return false;
+            // A node moves with its selected ancestor, not on its own.
+            nodes = nodes.Where(n => !nodes.Any(a => IsDescendantOf(n, a))).ToList();
 
             // Validate none of the nodes is the target or an ancestor of it
             foreach (var node in nodes)
@@ -463,6 +466,10 @@ namespace XPlanner.UI.ViewModels
         /// <summary>Load a list of program node data into the tree.</summary>
         public void LoadFrom(List<XPlanner.Services.ProgramLibraryService.ProgramNodeData> data)
         {
+            // The old nodes are discarded: so is a selection of them.
+            ClearSelection();
+            _selectedNode = null;
+            _selectionAnchor = null;
             _rootNodes.Clear();
             foreach (var d in data)
                 _rootNodes.Add(LoadNode(d, null));
