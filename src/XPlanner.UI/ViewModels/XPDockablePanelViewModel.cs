@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -1110,6 +1111,7 @@ namespace XPlanner.UI.ViewModels
                                     if (string.IsNullOrEmpty(key)) key = node.GetDepartment();
                                     if (string.IsNullOrEmpty(key)) key = node.Name;
                                 }
+                                else if (_breakdownGroupMode == 2) key = node.Name;
                                 else
                                 {
                                     key = node.GetDepartment();
@@ -1157,7 +1159,7 @@ namespace XPlanner.UI.ViewModels
             var settings = _settingsManager.CurrentSettings;
 
             var bp = settings.DocSettings.BasePlane;
-            string basePlanStr = $"{bp.OriginX},{bp.OriginY},{bp.OriginZ},{bp.XAxis.X},{bp.XAxis.Y},{bp.XAxis.Z},{bp.YAxis.X},{bp.YAxis.Y},{bp.YAxis.Z}";
+            string basePlanStr = string.Create(CultureInfo.InvariantCulture, $"{bp.OriginX},{bp.OriginY},{bp.OriginZ},{bp.XAxis.X},{bp.XAxis.Y},{bp.XAxis.Z},{bp.YAxis.X},{bp.YAxis.Y},{bp.YAxis.Z}");
             _currentDoc.Strings.SetString("XPlanner", "BasePlane", basePlanStr);
             _currentDoc.Strings.SetString("XPlanner", "TagStylePreset", ((int)settings.LabelSettings.TagStylePreset).ToString());
         }
@@ -1172,9 +1174,9 @@ namespace XPlanner.UI.ViewModels
             {
                 var parts = basePlaneStr.Split(',');
                 if (parts.Length == 9 &&
-                    double.TryParse(parts[0], out double ox) && double.TryParse(parts[1], out double oy) && double.TryParse(parts[2], out double oz) &&
-                    double.TryParse(parts[3], out double xx) && double.TryParse(parts[4], out double xy) && double.TryParse(parts[5], out double xz) &&
-                    double.TryParse(parts[6], out double yx) && double.TryParse(parts[7], out double yy) && double.TryParse(parts[8], out double yz))
+                    double.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double ox) && double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double oy) && double.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out double oz) &&
+                    double.TryParse(parts[3], NumberStyles.Float, CultureInfo.InvariantCulture, out double xx) && double.TryParse(parts[4], NumberStyles.Float, CultureInfo.InvariantCulture, out double xy) && double.TryParse(parts[5], NumberStyles.Float, CultureInfo.InvariantCulture, out double xz) &&
+                    double.TryParse(parts[6], NumberStyles.Float, CultureInfo.InvariantCulture, out double yx) && double.TryParse(parts[7], NumberStyles.Float, CultureInfo.InvariantCulture, out double yy) && double.TryParse(parts[8], NumberStyles.Float, CultureInfo.InvariantCulture, out double yz))
                 {
                     var origin = new Point3d(ox, oy, oz);
                     var xAxis = new Vector3d(xx, xy, xz);
@@ -1456,6 +1458,7 @@ namespace XPlanner.UI.ViewModels
 
                 LoadLayers();
                 LoadProgramLibrary();
+                LoadRoomHatchStyles();
                 RestoreDocSettings();
 
                 if (dimStyle != null && dimStyle.TextHeight > 0)
@@ -1723,8 +1726,9 @@ namespace XPlanner.UI.ViewModels
                         // Remove and re-add to force rebuild the ViewModel
                         RoomHatchStyles.RemoveAt(index);
                         RoomHatchStyles.Insert(index, new RoomHatchStyleItemViewModel(updatedStyle, this));
-                        // Restore selection to the new VM instance
-                        SelectedRoomHatchStyle = RoomHatchStyles[index];
+                        // Restore selection to the new VM instance, if it was the selected one
+                        if (wasSelected)
+                            SelectedRoomHatchStyle = RoomHatchStyles[index];
                     }
 
                     _currentDoc?.Views?.Redraw();
