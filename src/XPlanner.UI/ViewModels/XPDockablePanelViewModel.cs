@@ -2205,7 +2205,7 @@ namespace XPlanner.UI.ViewModels
                 var monitoringLayer = doc.Layers.FindId(_selectedMonitoringLayerId);
                 if (monitoringLayer == null)
                 {
-                    Rhino.RhinoApp.WriteLine("[XPlanner] No monitoring layer selected â€” cannot create legend.");
+                    Rhino.RhinoApp.WriteLine("[XPlanner] No monitoring layer selected — cannot create legend.");
                     return;
                 }
 
