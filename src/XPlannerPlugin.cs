@@ -56,7 +56,7 @@ namespace XPlanner
 
             try
             {
-                RhinoApp.InvokeOnUiThread((Action)(() =>
+                RhinoApp.InvokeOnUiThread(() =>
                 {
                     var dlg = new XPlanner.UI.Dialogs.WelcomeDialog();
                     // Parent to Rhino's main window so the dialog appears on the correct
@@ -67,7 +67,7 @@ namespace XPlanner
                         new System.Windows.Interop.WindowInteropHelper(dlg).Owner = rhinoWindow;
                     }
                     dlg.ShowDialog();
-                }));
+                });
             }
             catch (Exception ex)
             {

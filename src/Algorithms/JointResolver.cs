@@ -189,14 +189,14 @@ namespace XPlanner.Algorithms
         {
             var connections = new List<WallConnectionData>();
 
-            foreach (var wallId in joint.ConnectedWalls)
+            foreach (var connection in joint.ConnectedWalls)
             {
-                if (wallDict.TryGetValue(wallId.Key, out var wall) && wall != null)
+                if (wallDict.TryGetValue(connection.Key, out var wall) && wall != null)
                 {
                     connections.Add(new WallConnectionData
                     {
                         Wall = wall,
-                        CurveEnd = wallId.Value,
+                        CurveEnd = connection.Value,
                         JointPosition = joint.Position
                     });
                 }

@@ -418,14 +418,12 @@ namespace XPlanner.Algorithms
 
             try
             {
-                Interval _;
-                bool _reversed;
                 for (int b = 0; b < regions.BoundaryCount(regionIndex); b++)
                 {
                     for (int seg = 0; seg < regions.SegmentCount(regionIndex, b); seg++)
                     {
                         int curveIdx = regions.SegmentDetails(regionIndex, b, seg,
-                            out _, out _reversed);
+                            out _, out _);
                         if (curveIdx >= 0 && curveIdx < inputs.CurveToWall.Count)
                         {
                             var w = inputs.CurveToWall[curveIdx];
@@ -507,14 +505,12 @@ namespace XPlanner.Algorithms
             var wallIds = new HashSet<Guid>();
             try
             {
-                Interval _;
-                bool _reversed;
                 for (int b = 0; b < regions.BoundaryCount(regionIndex); b++)
                 {
                     for (int seg = 0; seg < regions.SegmentCount(regionIndex, b); seg++)
                     {
                         int curveIndex = regions.SegmentDetails(
-                            regionIndex, b, seg, out _, out _reversed);
+                            regionIndex, b, seg, out _, out _);
                         if (curveIndex >= 0 && curveIndex < inputs.CurveToWall.Count)
                         {
                             if (inputs.CurveToWall[curveIndex] != null)

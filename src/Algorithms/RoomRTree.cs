@@ -211,7 +211,7 @@ namespace XPlanner.Algorithms
             
             // Expand search area slightly to catch boundary interactions
             var searchBounds = boundary;
-            searchBounds.Inflate(Math.Max(1.0, 10.0)); // 10mm tolerance
+            searchBounds.Inflate(10.0); // 10mm tolerance
             
             lock (_lock)
             {

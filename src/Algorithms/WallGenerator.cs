@@ -96,7 +96,7 @@ namespace XPlanner.Algorithms
                 // Since Rhino's DocObserver can be inconsistent with event args in some versions/contexts,
                 // we also do an implicit check: if a GUID is in addedCurves but also still in our map,
                 // we MUST purge the old state to prevent duplicates.
-                var idsToIngest = addedCurves.Select(x => x.Item1).Distinct();
+                var idsToIngest = addedCurves.Select(x => x.ObjectId).Distinct();
                 foreach (var id in idsToIngest)
                 {
                     if (!updatedSourceIds.Contains(id))

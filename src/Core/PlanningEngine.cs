@@ -223,7 +223,7 @@ public class PlanningEngine : IDisposable
         // === Phase 1: Identify rooms affected by changes ===
         // Removed/modified curves: find rooms touching their walls.
         // New closed curves: find rooms whose tag lies inside them.
-        var sourceIdToWalls = _wallGenerator.AllWalls.ToDictionary(w => w.Id, w => w.SourceCurveId);
+        var wallIdToSourceId = _wallGenerator.AllWalls.ToDictionary(w => w.Id, w => w.SourceCurveId);
         var changingSourceIds = new HashSet<Guid>(removedList);
         foreach (var t in addedList) changingSourceIds.Add(t.Id);
 
@@ -236,31 +236,30 @@ public class PlanningEngine : IDisposable
         // === Phase 2: Sanitize/sync walls, compute joints and boundaries ===
         // This happens BEFORE snapshot capture so that surviving walls (whose joints
         // changed when other walls were added/removed) have correct SourceCurveIds.
-        string tag = "Perf";
-        DebugLogger.Log(tag, $"Incr Phase1 (identify): {sw.ElapsedMilliseconds}ms");
+        DebugLogger.Log("Perf", $"Incr Phase1 (identify): {sw.ElapsedMilliseconds}ms");
         sw.Restart();
         var changedWalls = await _wallGenerator.SanitizeAndSyncWallsAsync(addedList, removedList);
-        DebugLogger.Log(tag, $"Incr SanitizeAndSync: {sw.ElapsedMilliseconds}ms");
+        DebugLogger.Log("Perf", $"Incr SanitizeAndSync: {sw.ElapsedMilliseconds}ms");
         sw.Restart();
         await _wallGenerator.ResolveAffectedJointsAsync();
-        DebugLogger.Log(tag, $"Incr ResolveJoints: {sw.ElapsedMilliseconds}ms");
+        DebugLogger.Log("Perf", $"Incr ResolveJoints: {sw.ElapsedMilliseconds}ms");
         sw.Restart();
         await _wallGenerator.ComputeAllWallBoundariesAsync();
-        DebugLogger.Log(tag, $"Incr ComputeBoundaries: {sw.ElapsedMilliseconds}ms");
+        DebugLogger.Log("Perf", $"Incr ComputeBoundaries: {sw.ElapsedMilliseconds}ms");
         sw.Restart();
 
         // === Phase 3: Post-compute impacted detection + snapshot capture + invalidation ===
         // Check rooms for walls whose IDs are NO LONGER in the graph (boundary curves changed).
         // This uses Id-based lookup because the walls may have been modified by the sanitize step.
         foreach (var w in changedWalls) impactedSourceCurveIds.Add(w.SourceCurveId);
-        FindRoomsWithMissingWalls(sourceIdToWalls, touchingRoomIds, impactedSourceCurveIds);
+        FindRoomsWithMissingWalls(wallIdToSourceId, touchingRoomIds, impactedSourceCurveIds);
 
         // Find rooms containing midpoints of walls from changing source curves.
-        FindRoomsContainingNewWalls(changingSourceIds, basePlane, modelTol, sourceIdToWalls, touchingRoomIds, impactedSourceCurveIds);
+        FindRoomsContainingNewWalls(changingSourceIds, basePlane, modelTol, wallIdToSourceId, touchingRoomIds, impactedSourceCurveIds);
 
         // Build property snapshots from rooms BEFORE invalidation removes them.
-        var snapshots = BuildPropertySnapshots(touchingRoomIds, sourceIdToWalls);
-        DebugLogger.Log(tag, $"Incr Phase3 (invalidate+snapshot): {sw.ElapsedMilliseconds}ms");
+        var snapshots = BuildPropertySnapshots(touchingRoomIds, wallIdToSourceId);
+        DebugLogger.Log("Perf", $"Incr Phase3 (invalidate+snapshot): {sw.ElapsedMilliseconds}ms");
         sw.Restart();
 
         // Invalidate all affected rooms at once.
@@ -279,7 +278,7 @@ public class PlanningEngine : IDisposable
             .Where(w => impactedSourceCurveIds.Contains(w.SourceCurveId))
             .ToList();
         var newRooms = await _regionRoomGenerator.GenerateRoomsAsync(impactedWalls, currentRooms);
-        DebugLogger.Log(tag, $"Incr GenerateRooms: {sw.ElapsedMilliseconds}ms ({newRooms.Count} rooms from {impactedWalls.Count} walls)");
+        DebugLogger.Log("Perf", $"Incr GenerateRooms: {sw.ElapsedMilliseconds}ms ({newRooms.Count} rooms from {impactedWalls.Count} walls)");
         sw.Restart();
 
         DebugLogger.LogSeparator($"Incremental: removed={touchingRoomIds.Count}, impactedWalls={impactedWalls.Count}, newRooms={newRooms.Count}");
@@ -299,12 +298,12 @@ public class PlanningEngine : IDisposable
             geomMs += rsw.ElapsedMilliseconds;
             rsw.Restart();
 
-            // Data fallback chain: (2) RoomDataStore → (3) snapshot from old rooms → (4) unassigned
+            // Data fallback chain: RoomDataStore → snapshot from old rooms → unassigned
             var roomCenter = room.BoundaryCurves?[0]?.GetBoundingBox(false) is { } bb && bb.IsValid ? bb.Center : Point3d.Unset;
             if (batch.Load(room)) loadHits++;
             else
             {
-                // Phase 3: snapshot from previous version — call FindBestSnapshot at this point
+                // Snapshot from the previous version
                 var snap = FindBestSnapshot(snapshots, room);
                 if (snap != null) { snap.ApplyTo(room); snapHits++; DebugLogger.Log("Restore", $"  SNAP room center=({roomCenter.X:F0},{roomCenter.Y:F0}), area={room.Area:F0}, pid={room.Program?.UniqueId}, snapSrcIds={snap.SourceCurveIds.Count}, wallIds={room.WallIds?.Count}"); }
                 else
@@ -532,7 +531,7 @@ public class PlanningEngine : IDisposable
         foreach (var snap in snapshots)
         {
             // Skip unassigned entries — they carry no program data worth restoring.
-            if (snap.ProgramId == "__unassigned") continue;
+            if (snap.ProgramId == SpaceProgram.UnassignedId) continue;
             int overlap = snap.SourceCurveIds.Count(id => newIds.Contains(id));
             int minCount = Math.Min(snap.SourceCurveIds.Count, newIds.Count);
             if (overlap > bestOverlap && overlap * 2 >= minCount)
@@ -548,12 +547,12 @@ public class PlanningEngine : IDisposable
     {
         if (ProgramResolver == null) return;
         var pid = room.Program?.UniqueId;
-        if (string.IsNullOrEmpty(pid) || pid == "__unassigned") return;
+        if (string.IsNullOrEmpty(pid) || pid == SpaceProgram.UnassignedId) return;
         var program = ProgramResolver(pid);
         if (program == null)
         {
             DebugLogger.Log("Restore", $"  STALE pid={pid} not in library, resetting to unassigned");
-            room.Program.UniqueId = "__unassigned";
+            room.Program.UniqueId = SpaceProgram.UnassignedId;
             room.Program.Name = "Unassigned";
             return;
         }

@@ -471,7 +471,7 @@ namespace XPlanner.Display
                 // 绘制引线
                 if (room.IsTagLeaderVisible)
                 {
-                    var leader = room.GetTagLeader;
+                    var leader = room.TagLeader;
                     if (leader.IsValid && leader.Length > 0)
                     {
                         var leaderColor = System.Drawing.Color.FromArgb(160, tag.TextColor); // 稍微透明的引线颜色

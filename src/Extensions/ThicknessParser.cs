@@ -39,8 +39,8 @@ public static class ThicknessParser
         {
             if (!double.TryParse(m.Groups[1].Value, NumStyle, Inv, out double feet)) return false;
             if (!TryParseInches(m.Groups[2].Value.Trim(), out double inches)) return false;
-            var inFeet = feet * 12 + inches;
-            valueInModelUnits = ConvertUnits(inFeet, UnitSystem.Inches ,modelUnits);
+            var totalInches = feet * 12 + inches;
+            valueInModelUnits = ConvertUnits(totalInches, UnitSystem.Inches ,modelUnits);
             return true;
         }
 

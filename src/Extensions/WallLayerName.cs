@@ -14,7 +14,7 @@ public static class WallLayerName
     private const string NameStart = "<XP_WALL_";
     private const string NameEnd = ">";
     private const string LegacyPrefix = "!-XP-WALL-";
-    private const string LegacyPrefix2 = "<SP_WALL_";
+    private const string LegacyNameStart = "<SP_WALL_";
 
     public static string Format(string rawInput) => NameStart + rawInput?.Trim() + NameEnd;
     public static string Format(double thickness) => string.Create(CultureInfo.InvariantCulture, $"{NameStart}{thickness:0.###}{NameEnd}");
@@ -57,7 +57,7 @@ public static class WallLayerName
             return true;
         if (layerName.StartsWith(LegacyPrefix, StringComparison.OrdinalIgnoreCase))
             return true;
-        if (layerName.StartsWith(LegacyPrefix2, StringComparison.OrdinalIgnoreCase)
+        if (layerName.StartsWith(LegacyNameStart, StringComparison.OrdinalIgnoreCase)
             && layerName.EndsWith(NameEnd))
             return true;
 
@@ -72,11 +72,11 @@ public static class WallLayerName
         {
             return layerName.Substring(NameStart.Length, layerName.Length - NameStart.Length - NameEnd.Length);
         }
-        if (layerName.StartsWith(LegacyPrefix2, StringComparison.OrdinalIgnoreCase)
+        if (layerName.StartsWith(LegacyNameStart, StringComparison.OrdinalIgnoreCase)
             && layerName.EndsWith(NameEnd)
-            && layerName.Length > LegacyPrefix2.Length + NameEnd.Length)
+            && layerName.Length > LegacyNameStart.Length + NameEnd.Length)
         {
-            return layerName.Substring(LegacyPrefix2.Length, layerName.Length - LegacyPrefix2.Length - NameEnd.Length);
+            return layerName.Substring(LegacyNameStart.Length, layerName.Length - LegacyNameStart.Length - NameEnd.Length);
         }
         if (layerName.StartsWith(LegacyPrefix, StringComparison.OrdinalIgnoreCase))
         {

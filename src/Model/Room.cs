@@ -30,7 +30,7 @@ public class Room : IDisposable
     }
     public Point3d TagPosition => RoomTag?.Position ?? Point3d.Unset;
     public Vector3d TagTranslation => TagPosition - OptimalTagPosition;
-    public Line GetTagLeader => new(OptimalTagPosition, TagPosition);
+    public Line TagLeader => new(OptimalTagPosition, TagPosition);
     public bool IsTagVisible
     {
         get => RoomTag?.Style?.IsTagVisible ?? true;

@@ -243,16 +243,16 @@ namespace XPlanner.Model
 
         private Curve CreateWallCap(Point3d pt1, Point3d ptCenter, Point3d pt3)
         {
-            var polylineLeft = new Polyline();
+            var cap = new Polyline();
             if (ThicknessLeft != 0 || pt1.DistanceTo(ptCenter) > _modelTolerance)
-                polylineLeft.Add(pt1);
+                cap.Add(pt1);
 
-            polylineLeft.Add(ptCenter);
+            cap.Add(ptCenter);
 
             if (ThicknessRight != 0 || pt3.DistanceTo(ptCenter) > _modelTolerance)
-                polylineLeft.Add(pt3);
+                cap.Add(pt3);
 
-            return polylineLeft.ToPolylineCurve();
+            return cap.ToPolylineCurve();
         }
 
         // ## Utilities 

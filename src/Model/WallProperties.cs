@@ -16,8 +16,7 @@ namespace XPlanner.Model
         public Dictionary<string, object> CustomData { get; set; } = 
             new Dictionary<string, object>();
 
-        public 
-            WallProperties()
+        public WallProperties()
         {
         }
     }

@@ -17,7 +17,7 @@ namespace XPlanner.Services
     /// </summary>
     public static class ProgramExcelService
     {
-        // ─── Column letters ───
+        // ─── Column numbers ───
         private const int ColProgram = 1;
         private const int ColDepartment = 2;
         private const int ColSubDepartment = 3;
@@ -190,15 +190,15 @@ namespace XPlanner.Services
                 int colorCol = colIndex.ContainsKey("Color")
                     ? colIndex["Color"]
                     : -1;
-                int idCol2 = colIndex.ContainsKey("ID")
+                int idCol = colIndex.ContainsKey("ID")
                     ? colIndex["ID"]
                     : -1;
 
                 // If no ID column, append one after the last used column
-                if (idCol2 < 0)
+                if (idCol < 0)
                 {
-                    idCol2 = (colIndex.Values.Any() ? colIndex.Values.Max() : 0) + 1;
-                    ws.Cell(headerRow.RowNumber(), idCol2).Value = "ID";
+                    idCol = (colIndex.Values.Any() ? colIndex.Values.Max() : 0) + 1;
+                    ws.Cell(headerRow.RowNumber(), idCol).Value = "ID";
                 }
 
                 // ── Collect existing leaves by ID from current library ──
@@ -226,8 +226,8 @@ namespace XPlanner.Services
                         SubName = subCol > 0
                             ? row.Cell(subCol).GetString().Trim()
                             : "",
-                        Id = idCol2 > 0
-                            ? row.Cell(idCol2).GetString().Trim()
+                        Id = idCol > 0
+                            ? row.Cell(idCol).GetString().Trim()
                             : "",
                         Area = areaCol > 0
                             ? GetDouble(row.Cell(areaCol), 0)
@@ -351,7 +351,7 @@ namespace XPlanner.Services
                     sub.Children.Add(leaf);
 
                     // Write auto-generated ID back to the Excel row
-                    ws.Cell(row.ExcelRowNumber, idCol2).Value = leaf.UniqueId;
+                    ws.Cell(row.ExcelRowNumber, idCol).Value = leaf.UniqueId;
 
                     wroteIds = true;
                 }

@@ -227,7 +227,7 @@ namespace XPlanner.Services
             for (int i = entries.Count - 1; i >= 0; i--)
             {
                 var e = entries[i];
-                if (e.ProgramId == "__unassigned") continue;
+                if (e.ProgramId == SpaceProgram.UnassignedId) continue;
                 if (pidValidator != null && !pidValidator(e.ProgramId)) continue;
                 if (Math.Abs(e.RelCx - relCx) <= MATCH_TOLERANCE &&
                     Math.Abs(e.RelCy - relCy) <= MATCH_TOLERANCE)

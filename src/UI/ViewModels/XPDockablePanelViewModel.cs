@@ -1159,8 +1159,8 @@ namespace XPlanner.UI.ViewModels
             var settings = _settingsManager.CurrentSettings;
 
             var bp = settings.DocSettings.BasePlane;
-            string basePlanStr = string.Create(CultureInfo.InvariantCulture, $"{bp.OriginX},{bp.OriginY},{bp.OriginZ},{bp.XAxis.X},{bp.XAxis.Y},{bp.XAxis.Z},{bp.YAxis.X},{bp.YAxis.Y},{bp.YAxis.Z}");
-            _currentDoc.Strings.SetString("XPlanner", "BasePlane", basePlanStr);
+            string basePlaneStr = string.Create(CultureInfo.InvariantCulture, $"{bp.OriginX},{bp.OriginY},{bp.OriginZ},{bp.XAxis.X},{bp.XAxis.Y},{bp.XAxis.Z},{bp.YAxis.X},{bp.YAxis.Y},{bp.YAxis.Z}");
+            _currentDoc.Strings.SetString("XPlanner", "BasePlane", basePlaneStr);
             _currentDoc.Strings.SetString("XPlanner", "TagStylePreset", ((int)settings.LabelSettings.TagStylePreset).ToString());
         }
 
@@ -1921,7 +1921,7 @@ namespace XPlanner.UI.ViewModels
 
                             if (room.IsTagLeaderVisible)
                             {
-                                var leader = room.GetTagLeader;
+                                var leader = room.TagLeader;
                                 if (leader.IsValid && leader.Length > 0)
                                     tagGroup.Add(doc.Objects.AddLine(leader, tagAttrs));
                             }
@@ -2092,7 +2092,7 @@ namespace XPlanner.UI.ViewModels
             if (Rhino.UI.Dialogs.ShowColorDialog(ref currentColor))
             {
                 _grossBoundaryColor = System.Drawing.Color.FromArgb(200,
-                    (int)currentColor.R, (int)currentColor.G, (int)currentColor.B);
+                    currentColor.R, currentColor.G, currentColor.B);
                 OnPropertyChanged(nameof(GrossBoundaryColorBrush));
                 if (_planningEngine?.DisplayConduit != null)
                     _planningEngine.DisplayConduit.GrossBoundaryColor = _grossBoundaryColor;
@@ -2394,7 +2394,7 @@ namespace XPlanner.UI.ViewModels
             if (doc == null) return;
 
             var unitSystem = doc.ModelUnitSystem;
-            if (!ThicknessParser.TryParse(rawInput, unitSystem, out double inchValue) || !WallLayerName.AreValidValues(inchValue))
+            if (!ThicknessParser.TryParse(rawInput, unitSystem, out double thickness) || !WallLayerName.AreValidValues(thickness))
             {
                 System.Windows.MessageBox.Show($"Invalid thickness: '{rawInput}'.",
                     "Invalid Input", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -2457,7 +2457,7 @@ namespace XPlanner.UI.ViewModels
             if (_currentDoc == null) return;
 
             var unitSystem = _currentDoc.ModelUnitSystem;
-            if (!ThicknessParser.TryParse(rawInput, unitSystem, out double inchValue) || !WallLayerName.AreValidValues(inchValue))
+            if (!ThicknessParser.TryParse(rawInput, unitSystem, out double thickness) || !WallLayerName.AreValidValues(thickness))
             {
                 System.Windows.MessageBox.Show($"Invalid thickness: '{rawInput}'.",
                     "Invalid Input", MessageBoxButton.OK, MessageBoxImage.Warning);
