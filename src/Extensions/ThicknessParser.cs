@@ -32,7 +32,7 @@ public static class ThicknessParser
 
         input = input.Trim();
 
-        // ===== FEET & INCHES FORST =====
+        // ===== FEET & INCHES FIRST =====
         // Feet and inches: 5'6", 5'-6", 5' 6", 5'6-3/4", 5' 6-3/4", etc.
         var m = Regex.Match(input, @"^(\d+(?:\.\d+)?|\.\d+)\s*'\s*-?\s*(.+?)\s*""$");
         if (m.Success)

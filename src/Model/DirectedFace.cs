@@ -3,7 +3,7 @@ using Rhino.Geometry;
 namespace XPlanner.Model
 {
     /// <summary>
-    /// Identifies one goverened face side of a wall.
+    /// Identifies one governed face side of a wall.
     /// </summary>
     public struct DirectedFace
     {

@@ -30,7 +30,7 @@ namespace XPlanner.Model
 
         // # Results of analyzing and reducing wall collisions
 
-        /// <summary> Wether the ends touch or overlap the SourceCurve </summary>
+        /// <summary> Whether the ends touch or overlap the SourceCurve </summary>
         public bool IsStartTrimmedOrExtended { get; set; }
         public bool IsEndTrimmedOrExtended { get; set; }
         /// <summary> Source curve before </summary>
