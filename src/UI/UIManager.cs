@@ -47,12 +47,12 @@ namespace XPlanner.UI
                 try
                 {
                     var asm = System.Reflection.Assembly.GetExecutingAssembly();
-                    var stream = asm.GetManifestResourceStream("XPlanner.Icons.XPlanner.png");
+                    using var stream = asm.GetManifestResourceStream("XPlanner.Icons.XPlanner.png");
                     if (stream != null)
                     {
-                        var bitmap = new System.Drawing.Bitmap(stream);
+                        using var bitmap = new System.Drawing.Bitmap(stream);
                         // Create icon from bitmap
-                        var icoStream = new System.IO.MemoryStream();
+                        using var icoStream = new System.IO.MemoryStream();
                         // Write ICO header
                         icoStream.Write(new byte[] { 0, 0, 1, 0, 1, 0 }, 0, 6);
                         icoStream.WriteByte((byte)(bitmap.Width >= 256 ? 0 : bitmap.Width));
@@ -63,7 +63,7 @@ namespace XPlanner.UI
                         icoStream.Write(new byte[] { 32, 0 }, 0, 2); // bits per pixel
 
                         // Write PNG data
-                        var pngStream = new System.IO.MemoryStream();
+                        using var pngStream = new System.IO.MemoryStream();
                         bitmap.Save(pngStream, System.Drawing.Imaging.ImageFormat.Png);
                         var pngData = pngStream.ToArray();
                         var pngSize = BitConverter.GetBytes(pngData.Length);
@@ -86,8 +86,9 @@ namespace XPlanner.UI
                     panelIcon);
                 _panelRegistered = true;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                RhinoApp.WriteLine($"[XPlanner] Failed to register panel: {ex.Message}");
             }
         }
 

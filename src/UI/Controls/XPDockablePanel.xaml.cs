@@ -196,7 +196,7 @@ namespace XPlanner.UI.Controls
             // Keep dropdown open after selection
             if (sender is ComboBox combo && combo.IsDropDownOpen)
             {
-                combo.IsDropDownOpen = true;
+                combo.Dispatcher.BeginInvoke(new Action(() => combo.IsDropDownOpen = true));
             }
         }
 
@@ -309,7 +309,8 @@ namespace XPlanner.UI.Controls
             {
                 ProgramExcelService.Export(library, dialog.FileName);
                 RhinoApp.WriteLine($"[XPlanner] Exported space program to {dialog.FileName}");
-                Process.Start(new ProcessStartInfo { FileName = dialog.FileName, UseShellExecute = true });
+                try { Process.Start(new ProcessStartInfo { FileName = dialog.FileName, UseShellExecute = true }); }
+                catch (Exception openEx) { RhinoApp.WriteLine($"[XPlanner] Could not open {dialog.FileName}: {openEx.Message}"); }
             }
             catch (Exception ex)
             {

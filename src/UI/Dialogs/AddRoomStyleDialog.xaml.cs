@@ -45,8 +45,8 @@ namespace XPlanner.UI.Dialogs
         {
             NameInput.Text = style.Name;
             OpacitySlider.Value = style.Opacity;
-            PatternScaleInput.Text = style.PatternScale.ToString("F1");
-            PatternRotationInput.Text = (style.PatternRotation * 180.0 / Math.PI).ToString("F0");
+            PatternScaleInput.Text = style.PatternScale.ToString();
+            PatternRotationInput.Text = (style.PatternRotation * 180.0 / Math.PI).ToString("0.######");
             for (int i = 0; i < _hatchItems.Count; i++)
             {
                 if (_hatchItems[i].Index == style.HatchPatternIndex)

@@ -13,7 +13,7 @@ namespace XPlanner.UI.Dialogs
     public partial class SettingsDialog : Window
     {
         // Shows the dev-mode debug tools
-        public static bool DEV_MODE = true;
+        public static bool DEV_MODE = false;
 
         private readonly string _previousAlias;
         private readonly Core.PlanningEngine _engine;

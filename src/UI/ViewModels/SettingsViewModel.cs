@@ -62,8 +62,9 @@ namespace XPlanner.UI.ViewModels
                 }
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Rhino.RhinoApp.WriteLine($"[XPlanner] Updating monitored layers failed: {ex.Message}");
             }
             finally
             {

@@ -943,14 +943,14 @@ namespace XPlanner.UI.ViewModels
             return ResolveGroupKey(r, _pieGroupMode);
         }
 
-        private System.Drawing.Color ResolveGroupColor(string label, List<Room> rooms, int fallbackIdx)
+        private System.Drawing.Color ResolveGroupColor(string label, List<Room> rooms, int fallbackIdx, int mode)
         {
             if (_programLibrary != null)
             {
                 foreach (var node in _programLibrary.GetFlatList())
                 {
                     bool match = false;
-                    switch (_pieGroupMode)
+                    switch (mode)
                     {
                         case 0: match = node.Depth == 0 && string.Equals(node.Name, label, StringComparison.OrdinalIgnoreCase); break;
                         case 1: match = node.Depth == 1 && string.Equals(node.Name, label, StringComparison.OrdinalIgnoreCase);
@@ -962,7 +962,7 @@ namespace XPlanner.UI.ViewModels
                 }
             }
 
-            var sample = rooms.FirstOrDefault(r => GetPieGroupKey(r) == label);
+            var sample = rooms.FirstOrDefault(r => ResolveGroupKey(r, mode) == label);
             if (sample?.Program?.Color != null) return sample.Program.Color;
 
             return FallbackPalette[fallbackIdx % FallbackPalette.Length];
@@ -990,7 +990,7 @@ namespace XPlanner.UI.ViewModels
             {
                 double pct = g.Area / totalArea * 100;
                 double sweep = g.Area / totalArea * 360;
-                var color = ResolveGroupColor(g.Label, rooms, fallbackIdx);
+                var color = ResolveGroupColor(g.Label, rooms, fallbackIdx, _pieGroupMode);
 
                 AreaPieSlices.Add(new PieSliceViewModel
                 {
@@ -1062,7 +1062,7 @@ namespace XPlanner.UI.ViewModels
 
                 maxVal = Math.Max(maxVal, Math.Max(actualVal, plannedVal));
 
-                var color = ResolveGroupColor(label, rooms, fallbackIdx);
+                var color = ResolveGroupColor(label, rooms, fallbackIdx, _barGroupMode);
                 segments.Add(new BarSegmentViewModel
                 {
                     Label = label,
@@ -2352,8 +2352,9 @@ namespace XPlanner.UI.ViewModels
                 settings.MonitoredLayers.AddRange(newMonitoredLayers);
                 UpdateWallLayers();
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
+                RhinoApp.WriteLine($"[XPlanner] Updating monitored layers failed: {ex.Message}");
             }
             finally
             {
