@@ -384,7 +384,7 @@ namespace XPlanner.Services
                     return false;
                 }
             }
-            catch (IOException)
+            catch (IOException ex) when (ex is not FileNotFoundException and not DirectoryNotFoundException)
             {
                 return true;
             }

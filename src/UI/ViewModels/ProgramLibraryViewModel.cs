@@ -302,7 +302,9 @@ namespace XPlanner.UI.ViewModels
             else if (isShift && _selectionAnchor != null)
             {
                 // Range select: select all visible nodes between anchor and clicked node
-                var flatList = GetFlatList();
+                var flatList = GetFlatList()
+                    .Where(n => { for (var p = n.Parent; p != null; p = p.Parent) if (!p.IsExpanded) return false; return true; })
+                    .ToList();
                 int anchorIdx = flatList.IndexOf(_selectionAnchor);
                 int clickIdx = flatList.IndexOf(node);
                 if (anchorIdx >= 0 && clickIdx >= 0)
