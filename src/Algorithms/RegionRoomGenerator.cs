@@ -60,7 +60,7 @@ namespace XPlanner.Algorithms
                 return rooms;
 
             // === Phase 2: Create boolean regions on background thread ===
-            var regions = await ComputeBooleanRegionsAsync(
+            using var regions = await ComputeBooleanRegionsAsync(
                 boundaryInputs.Curves, basePlane, tol);
             DebugLogger.Log("Perf", $"  RoomGen Phase2 (boolean): {sw.ElapsedMilliseconds}ms, regions={regions?.RegionCount ?? 0}");
             sw.Restart();
@@ -148,7 +148,6 @@ namespace XPlanner.Algorithms
             DebugLogger.Log("Perf", $"  RoomGen Phase4 (filter+create): {sw.ElapsedMilliseconds}ms, {regions.RegionCount} regions → {rooms.Count} rooms");
 
             DebugLogger.Log("RoomGen", $"Phase4: {rooms.Count} rooms created. Filtered: null={sNull}, open={sOpen}, small={sSmall}, wallStrip={sWallStrip}, overlap={sOverlap}, invalid={sInvalid}");
-            regions.Dispose();
 
             return rooms;
         }

@@ -161,6 +161,7 @@ namespace XPlanner.Display
                 {
                     _grossBoundaries = value?.ToList() ?? new List<Curve>();
                 }
+                UpdateEnabledState();
                 CurrentDoc?.Views?.Redraw();
             }
         }
@@ -269,13 +270,13 @@ namespace XPlanner.Display
                 _graphJoints.Clear();
             }
 
-            Enabled = false;
+            UpdateEnabledState();
             CurrentDoc?.Views?.Redraw();
         }
 
         private void UpdateEnabledState()
         {
-            Enabled = _graphJoints.Count > 0 || _walls.Count > 0 || _rooms.Count > 0;
+            Enabled = _graphJoints.Count > 0 || _walls.Count > 0 || _rooms.Count > 0 || _grossBoundaries.Count > 0;
         }
 
         protected override void CalculateBoundingBox(CalculateBoundingBoxEventArgs e)
@@ -309,6 +310,18 @@ namespace XPlanner.Display
                                 e.IncludeBoundingBox(room.RoomHatch.GetBoundingBox(true));
                             }
                         }
+                    }
+                    else if (room.RoomHatch != null)
+                    {
+                        e.IncludeBoundingBox(room.RoomHatch.GetBoundingBox(true));
+                    }
+                }
+
+                foreach (var gb in _grossBoundaries)
+                {
+                    if (gb != null)
+                    {
+                        e.IncludeBoundingBox(gb.GetBoundingBox(true));
                     }
                 }
 
